@@ -1,0 +1,13 @@
+using System.Security.Cryptography;
+using static Allabex.Cryptography.Base.Resources;
+
+namespace Allabex.Cryptography.Exceptions
+{
+    public class CertificateHaveNoPrivateKeyException : CryptographicException
+    {
+        /// <summary>
+        /// The text comes from resources for the current Culture.
+        /// </summary>
+        public override string Message => CertificateHaveNoPrivateKey;
+    }
+}
