@@ -31,8 +31,8 @@ namespace PriroRo.IndexClean
                         switch (key)
                         {
                             case "0":
-                                // Returning here skips nothing: the final "结束" log after the outer
-                                // try still runs.
+                                // Returning here skips nothing: the final "结束" log in the outer
+                                // finally still runs.
                                 return;
                             case "1":
                                 await new FileIndex().ExecuteAsync();
@@ -85,7 +85,10 @@ namespace PriroRo.IndexClean
             {
                 LogHelper.Error(ex);
             }
-            LogHelper.Info("结束");
+            finally
+            {
+                LogHelper.Info("结束");
+            }
         }
 
         /// <summary>

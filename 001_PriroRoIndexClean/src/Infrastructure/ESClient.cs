@@ -67,8 +67,7 @@ namespace PriroRo.IndexClean.Infrastructure
 
         public static async Task<bool> DeleteByIdAsync(string index, string id)
         {
-            // Deletes from the "_doc" mapping type, matching the type name given on File.
-            var rep = await _esClient._elasticLowLevelClient.DeleteAsync<DeleteResponse>(index, "_doc", id);
+            var rep = await _esClient._elasticLowLevelClient.DeleteAsync<DeleteResponse>(index, id);
             return rep.IsValid;
         }
 
@@ -80,9 +79,9 @@ namespace PriroRo.IndexClean.Infrastructure
         }
 
 
-        public static async Task<ICatResponse<CatIndicesRecord>> CatIndicesAsync()
+        public static async Task<CatResponse<CatIndicesRecord>> CatIndicesAsync()
         {
-            return await _esClient._elasticClient.CatIndicesAsync();
+            return await _esClient._elasticClient.Cat.IndicesAsync();
         }
 
         /// <summary>
@@ -101,8 +100,7 @@ namespace PriroRo.IndexClean.Infrastructure
         public static void Bulk<T>(string index, System.Collections.Generic.IEnumerable<T> data) where T : class
         {
             var bulkAll = _esClient._elasticClient.BulkAll(data, descriptor => descriptor
-                      .Index(index)
-                      .Type<PriroRo.IndexClean.Business.Folder>());
+                      .Index(index));
 
 
             // Either the error or the completed callback signals once, releasing the wait.
