@@ -18,4 +18,7 @@ $SUDO mariadb < 001_PriroRoIndexClean/schema.sql
 $SUDO mariadb -e "CREATE USER IF NOT EXISTS 'priroro'@'localhost' IDENTIFIED BY 'priroro';
   GRANT ALL ON priroro2v5.* TO 'priroro'@'localhost'; FLUSH PRIVILEGES;"
 
+[ -f /usr/include/openssl/cms.h ] || { $SUDO apt-get update -q && DEBIAN_FRONTEND=noninteractive $SUDO apt-get install -y -q libssl-dev; }
+make -C stubs/crypt32
+
 dotnet test Backend.slnx "$@"
