@@ -52,7 +52,7 @@ public class Program
             startups.AddRange(assembly.GetTypes()
                 .Where(x => x.IsSubclassOf(typeof(StartupBase)) && !x.IsAbstract)
                 .Where(x => x.GetCustomAttribute<FeatureAttribute>() is not { } feature || features.Contains(feature.FeatureName))
-                .Select(x => (StartupBase)Activator.CreateInstance(x)));
+                .Select(x => (StartupBase)(x.GetConstructor([typeof(IConfiguration)])?.Invoke([builder.Configuration]) ?? Activator.CreateInstance(x))));
         }
 
         services.AddWebEncoders(options => options.TextEncoderSettings = new TextEncoderSettings(UnicodeRanges.All));
@@ -64,6 +64,7 @@ public class Program
         services.AddScoped<IContentManager, ContentManager>();
         services.AddScoped<IContentDefinitionManager, ContentDefinitionManager>();
         services.AddScoped<CustomSettingsService>();
+        services.AddScoped<OrchardCore.DisplayManagement.IShapeFactory, OrchardCore.DisplayManagement.ShapeFactory>();
         services.AddScoped<IAuthorizationHandler, PermissionHandler>();
         services.AddSingleton<IUserStore<IUser>, UserStore>();
         services.AddIdentityCore<IUser>().AddSignInManager().AddClaimsPrincipalFactory<RoleClaimsPrincipalFactory>();
