@@ -53,8 +53,8 @@ public class LoginFormEventHandler : ILoginFormEvent
 
     /// <summary>
     /// Runs after any sign-in. Profile sync is skipped when there is no external login in progress,
-    /// when the user is not the built-in User type, or when no "Esia" login is linked to the
-    /// account.
+    /// when the user is not the built-in User type, when that login is not through "Esia", or when
+    /// no "Esia" login is linked to the account.
     /// </summary>
     public async Task LoggedInAsync(IUser user)
     {
@@ -71,7 +71,7 @@ public class LoginFormEventHandler : ILoginFormEvent
 
         // проверить, вошли мы с помощью Esia
 
-        if (!trueUser.LoginInfos.Where(x => x.LoginProvider == "Esia").Any())
+        if (loginInfo.LoginProvider != "Esia" || !trueUser.LoginInfos.Where(x => x.LoginProvider == "Esia").Any())
         {
             return;
         }

@@ -123,19 +123,28 @@ namespace ElasticsearchStub
             {
                 var lines = (await ReadAsync(request)).Split('\n', StringSplitOptions.RemoveEmptyEntries);
                 var items = new JsonArray();
+                var errors = false;
                 for (var i = 0; i + 1 < lines.Length; i += 2)
                 {
                     var action = JsonNode.Parse(lines[i]).AsObject().First();
                     var meta = action.Value.AsObject();
                     var target = meta["_index"]?.GetValue<string>() ?? index;
                     var id = meta["_id"]?.GetValue<string>() ?? Guid.NewGuid().ToString("N");
+                    if (target != target.ToLowerInvariant())
+                    {
+                        // As Elasticsearch does, an index name must be lowercase: the item is refused.
+                        errors = true;
+                        items.Add(new JsonObject { [action.Key] = new JsonObject { ["_index"] = target, ["_id"] = id, ["status"] = 400,
+                            ["error"] = new JsonObject { ["type"] = "invalid_index_name_exception", ["reason"] = "Invalid index name [" + target + "], must be lowercase" } } });
+                        continue;
+                    }
                     var created = !Index(target).ContainsKey(id);
                     Index(target)[id] = JsonNode.Parse(lines[i + 1]).AsObject();
                     var item = JsonSerializer.SerializeToNode(Result(target, id, created ? "created" : "updated")).AsObject();
                     item["status"] = created ? 201 : 200;
                     items.Add(new JsonObject { [action.Key] = item });
                 }
-                return Results.Json(new JsonObject { ["took"] = 1, ["errors"] = false, ["items"] = items });
+                return Results.Json(new JsonObject { ["took"] = 1, ["errors"] = errors, ["items"] = items });
             }
 
             return app;

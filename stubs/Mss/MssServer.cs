@@ -1,6 +1,6 @@
 // Stand-in for the MSS service: a small server on loopback answering POST {Url}/ExecuteMacroSignIn
 // as the library Allabex.Orchard.Libs.MssServiceClient sends it (form userName, password, data =
-// base64 of gzip of the request XML, the inner request in its CDATA). It answers the "выписка"
+// base64 of gzip of the request XML in windows-1251, the inner request in its CDATA). It answers the "выписка"
 // requests TINFO, TPAL, MAI2L and OPERL from its data file (Mss:DataFile), filtered by snils, ogrn
 // or pcLink, and applies lka_corr_additional to the tenant it holds (additional_phone and
 // additional_mail become its corr_phone and corr_email, in memory). It checks no licence key.
@@ -28,6 +28,7 @@ namespace MssStub
                 ContentRootPath = Path.Combine(AppContext.BaseDirectory, "Mss")
             });
             var app = builder.Build();
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
             if (url != null)
             {
                 app.Urls.Add(url);
@@ -50,14 +51,14 @@ namespace MssStub
                     return Answer("Неверное имя пользователя или пароль", null);
                 }
 
-                string xml;
+                // The request is read in the encoding its XML declaration names (windows-1251).
+                XDocument xml;
                 using (var zip = new GZipStream(new MemoryStream(Convert.FromBase64String(form["data"])), CompressionMode.Decompress))
-                using (var reader = new StreamReader(zip, Encoding.UTF8))
                 {
-                    xml = reader.ReadToEnd();
+                    xml = XDocument.Load(zip);
                 }
 
-                var cdata = XDocument.Parse(xml).Root?.Element("data")?.Element("sys_bpms_docs_clob")?.Element("row")?.Element("vartext")?.Value;
+                var cdata = xml.Root?.Element("data")?.Element("sys_bpms_docs_clob")?.Element("row")?.Element("vartext")?.Value;
                 var request = XDocument.Parse(cdata).Root;
                 lock (gate)
                 {

@@ -32,17 +32,17 @@ namespace PriroRo.IndexClean.Business
         }
 
         /// <summary>
-        /// Pages the file index in ascending filecreatetime order; searchAfter continues after the
-        /// last seen sort value.
+        /// Pages the file index in ascending filecreatetime order, then fileid for equal times;
+        /// searchAfter continues after the last seen sort values.
         /// </summary>
-        public async Task<Nest.ISearchResponse<T>> SearchAsync<T>(int size, string searchAfter = null) where T : class
+        public async Task<Nest.ISearchResponse<T>> SearchAsync<T>(int size, object[] searchAfter = null) where T : class
         {
             Func<Nest.SearchDescriptor<T>, Nest.ISearchRequest> selector = sd => sd.Index(Nest.Indices.Index(ESClient.IndexFile)).Sort(sort => sort
-             .Ascending(new Nest.Field("filecreatetime", null))).Size(size);
-            if (!string.IsNullOrWhiteSpace(searchAfter))
+             .Ascending(new Nest.Field("filecreatetime", null)).Ascending(new Nest.Field("fileid", null))).Size(size);
+            if (searchAfter != null)
             {
                 selector = sd => sd.Index(Nest.Indices.Index(ESClient.IndexFile)).Sort(sort => sort
-               .Ascending(new Nest.Field("filecreatetime", null))).Size(size).SearchAfter(searchAfter);
+               .Ascending(new Nest.Field("filecreatetime", null)).Ascending(new Nest.Field("fileid", null))).Size(size).SearchAfter(searchAfter);
             }
             return await ESClient.SearchAsync(selector);
         }
@@ -68,9 +68,7 @@ namespace PriroRo.IndexClean.Business
                     }
                 }
 
-                // Only the single sort value is carried forward, so documents sharing the same
-                // filecreatetime across a page boundary can be skipped.
-                var searchAfter = response.Hits.FirstOrDefault().Sorts.First().ToString();
+                var searchAfter = response.Hits.FirstOrDefault().Sorts.ToArray();
                 while (true)
                 {
                     var ret = await SearchAsync<File>(10000, searchAfter);
@@ -104,7 +102,7 @@ namespace PriroRo.IndexClean.Business
                             LogHelper.Error($"索引{ESClient.IndexFile}--{item.FileId}操作异常", ex);
                         }
                     });
-                    searchAfter = ret.Hits.Last().Sorts.First().ToString();
+                    searchAfter = ret.Hits.Last().Sorts.ToArray();
                 }
                 LogHelper.Info($"异常索引{ESClient.IndexFile}数量：{ErrorIndexCount},失败：{ErrorIndexDeleteCount}");
             }
@@ -118,9 +116,7 @@ namespace PriroRo.IndexClean.Business
             // One extra page is always added, e.g. 250 rows give 3 pages and 200 rows give 3 pages
             // where the last is empty.
             var pageCount = (count / 100) + 1;
-            // The async lambda returns at its first await, so Parallel.For does not wait for the
-            // deletions and this method can return before they finish.
-            Parallel.For(1, pageCount + 1, async (index) =>
+            await Parallel.ForAsync(1, pageCount + 1, async (long index, CancellationToken token) =>
             {
                 try
                 {

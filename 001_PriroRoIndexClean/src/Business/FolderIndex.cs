@@ -90,15 +90,15 @@ namespace PriroRo.IndexClean.Business
         /// <param name="size">条数</param>
         /// <param name="searchAfter">排序起点</param>
         /// <returns>指定大小索引文档列表</returns>
-        public async Task<ISearchResponse<T>> SearchAsync<T>(int size, string searchAfter = null) where T : class
+        public async Task<ISearchResponse<T>> SearchAsync<T>(int size, object[] searchAfter = null) where T : class
         {
-            // Sorting on foldercreatetime is what gives search_after a cursor; the sort value of
-            // the last hit starts the next page.
-            Func<SearchDescriptor<T>, ISearchRequest> selector = sd => sd.Index(Indices.Index("folder")).Sort(sort => sort.Ascending(new Field("foldercreatetime"))).Size(size);
-            if (!string.IsNullOrWhiteSpace(searchAfter))
+            // Sorting on foldercreatetime, then folderid for equal times, is what gives search_after
+            // a cursor; the sort values of the last hit start the next page.
+            Func<SearchDescriptor<T>, ISearchRequest> selector = sd => sd.Index(Indices.Index("folder")).Sort(sort => sort.Ascending(new Field("foldercreatetime")).Ascending(new Field("folderid"))).Size(size);
+            if (searchAfter != null)
             {
                 // Without a cursor the first page is returned again.
-                selector = sd => sd.Index(Indices.Index("folder")).Sort(sort => sort.Ascending(new Field("foldercreatetime"))).Size(size).SearchAfter(searchAfter);
+                selector = sd => sd.Index(Indices.Index("folder")).Sort(sort => sort.Ascending(new Field("foldercreatetime")).Ascending(new Field("folderid"))).Size(size).SearchAfter(searchAfter);
             }
 
             return await ESClient.SearchAsync(selector);
@@ -144,9 +144,7 @@ namespace PriroRo.IndexClean.Business
                         LogHelper.Warn($"索引{"folder"}--{firstFolderId}删除失败");
                     }
                 }
-                // Only the first sort value is passed on, so hits with the same create time as the
-                // cursor are not returned on the next page.
-                string start = response.Hits.FirstOrDefault().Sorts.First().ToString();
+                var start = response.Hits.FirstOrDefault().Sorts.ToArray();
 
                 while (true)
                 {
@@ -186,7 +184,7 @@ namespace PriroRo.IndexClean.Business
                     });
 
                     // The next page starts after the last hit of this page.
-                    start = result.Hits.Last().Sorts.First().ToString();
+                    start = result.Hits.Last().Sorts.ToArray();
                 }
                 LogHelper.Info($"异常索引{"folder"}数量：{ErrorIndexCount},失败：{ErrorIndexDeleteCount}");
 
@@ -217,7 +215,7 @@ namespace PriroRo.IndexClean.Business
             // the last is empty.
             var fiective = taskCount / 1000 + 1;
             //多线程索引构建
-            Parallel.For(1, fiective + 1, new ParallelOptions() { MaxDegreeOfParallelism = 10 }, async (long index) =>
+            await Parallel.ForAsync(1, fiective + 1, new ParallelOptions() { MaxDegreeOfParallelism = 10 }, async (long index, System.Threading.CancellationToken token) =>
             {
                 
                 try

@@ -54,10 +54,13 @@ namespace PriroRo.IndexClean.Infrastructure
         public static async Task DeleteByQueryAsync(string index, string jsonBody)
         {
             var rep = await _esClient._elasticLowLevelClient.DeleteByQueryAsync<DeleteByQueryResponse>(index, PostData.String(jsonBody));
-            // Failures are printed only when the whole call is unsuccessful; per-document failures
-            // in an otherwise successful call are not reported.
+            // Failures are printed only when the whole call is unsuccessful: the call's own reason
+            // when no document failed, else each document's; per-document failures in an otherwise
+            // successful call are not reported.
             if (!rep.ApiCall.Success)
             {
+                if (!rep.Failures.Any())
+                    Colorful.Console.WriteLine("索引" + index + "删除失败" + (rep.ServerError?.Error?.Reason ?? rep.OriginalException?.Message), Color.Red);
                 Parallel.ForEach(rep.Failures, (BulkIndexByScrollFailure item) =>
                 {
                     Colorful.Console.WriteLine("索引" + item.Index + "--" + item.Id + "删除失败" + item.Cause?.CausedBy?.Reason, Color.Red);
@@ -95,7 +98,7 @@ namespace PriroRo.IndexClean.Infrastructure
 
 
         /// <summary>
-        /// Blocks the calling thread until BulkAll reports either an error or completion.
+        /// Blocks the calling thread until BulkAll reports either an error, which is rethrown, or completion.
         /// </summary>
         public static void Bulk<T>(string index, System.Collections.Generic.IEnumerable<T> data) where T : class
         {
@@ -128,6 +131,7 @@ namespace PriroRo.IndexClean.Infrastructure
             if (exception != null)
             {
                 LogHelper.Error("BulkHotelGeo Error : {0}", exception);
+                throw exception;
             }
 
         }

@@ -24,16 +24,14 @@ namespace PriroRo.IndexClean.Infrastructure
 
         public static async Task<int> ExecuteAsync(string sql, string conn = null)
         {
-            // The conn argument is not passed on, so the configured or default connection is
-            // always used.
-            using (IDbConnection connection = GetConnetcion())
+            using (IDbConnection connection = GetConnetcion(conn))
             {
                 return await connection.ExecuteAsync(sql);
             }
         }
         public static async Task<IEnumerable<T>> QueryAsync<T>(string sql, string conn = null)
         {
-            using (IDbConnection connection = GetConnetcion())
+            using (IDbConnection connection = GetConnetcion(conn))
             {
                 return await connection.QueryAsync<T>(sql);
             }
@@ -41,7 +39,7 @@ namespace PriroRo.IndexClean.Infrastructure
 
         public static async Task<long> CountAsync(string sql, string conn = null)
         {
-            using (IDbConnection connection = GetConnetcion())
+            using (IDbConnection connection = GetConnetcion(conn))
             {
                 return await connection.ExecuteScalarAsync<long>(sql);
             }

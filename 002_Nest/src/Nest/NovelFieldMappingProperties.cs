@@ -12,7 +12,7 @@ namespace Nest
 		{
 			//some legacy documents use "index":true or "index":false
 			if (reader.TokenType == JsonToken.Boolean)
-				return serializer.Deserialize<bool>(reader) ? NonStringIndexOption.NoAnalyzer : NonStringIndexOption.IgnoreAbove;
+				return serializer.Deserialize<bool>(reader) ? NonStringIndexOption.NotAnalyzed : NonStringIndexOption.No;
 
 			return base.ReadJson(reader, objectType, existingValue, serializer);
 		}

@@ -37,14 +37,22 @@ namespace Allabex.Cryptography.Pkcs
 
             if (msgHandle == IntPtr.Zero) throw new CryptographicException(CApi.GetLastError());
 
-            if (!CApi.CryptMsgUpdate(msgHandle, encoded, (uint)encoded.Length, true))
-                throw new CryptographicException(CApi.GetLastError());
+            try
+            {
+                if (!CApi.CryptMsgUpdate(msgHandle, encoded, (uint)encoded.Length, true))
+                    throw new CryptographicException(CApi.GetLastError());
 
-            uint type = PkcsUtils.GetMessageType(msgHandle);
+                uint type = PkcsUtils.GetMessageType(msgHandle);
 
-            // A non-signed message fails with CRYPT_E_INVALID_MSG_TYPE, but its handle is not
-            // closed here.
-            if (CApi.CMSG_SIGNED != type) throw new CryptographicException(unchecked((int)0x80091004)); // CRYPT_E_INVALID_MSG_TYPE
+                // A non-signed message fails with CRYPT_E_INVALID_MSG_TYPE; a refused message's
+                // handle is closed before the exception leaves.
+                if (CApi.CMSG_SIGNED != type) throw new CryptographicException(unchecked((int)0x80091004)); // CRYPT_E_INVALID_MSG_TYPE
+            }
+            catch
+            {
+                CApi.CryptMsgClose(msgHandle);
+                throw;
+            }
 
 
             return msgHandle;

@@ -72,10 +72,13 @@ namespace Allabex.Orchard.Libs.MssServiceClient.Service
             // A fresh Guid per call does not split the HTTP memory cache, since that cache key is
             // built only from ObjectName and Values.
             var response = await mssServiceHttpClient.FetchDataAsync<ContractServiceResponseRow>(reqObject);
-            // An error response with no rows still yields an empty list, and that empty list is
-            // then cached here as a normal result.
+            // An error response with no rows still yields an empty list, but only a normal result
+            // is cached here.
             contracts = getContractsFromResponse(response);
-            await mssServiceCache.SetContractsAsync("snils", snils, contracts);
+            if (!response.Error)
+            {
+                await mssServiceCache.SetContractsAsync("snils", snils, contracts);
+            }
 
             return contracts;
         }
@@ -107,7 +110,10 @@ namespace Allabex.Orchard.Libs.MssServiceClient.Service
 
             var response = await mssServiceHttpClient.FetchDataAsync<ContractServiceResponseRow>(reqObject);
             contracts = getContractsFromResponse(response);
-            await mssServiceCache.SetContractsAsync("ogrn", ogrn, contracts);
+            if (!response.Error)
+            {
+                await mssServiceCache.SetContractsAsync("ogrn", ogrn, contracts);
+            }
 
             return contracts;
         }
@@ -210,7 +216,10 @@ namespace Allabex.Orchard.Libs.MssServiceClient.Service
 
             var response = await mssServiceHttpClient.FetchDataAsync<NotificationServiceResponseRow>(reqObject);
             notifications = getNotificationsFromResponse(response);
-            await mssServiceCache.SetNotificationsAsync("snils", snils, notifications);
+            if (!response.Error)
+            {
+                await mssServiceCache.SetNotificationsAsync("snils", snils, notifications);
+            }
 
             return notifications;
         }
@@ -241,7 +250,10 @@ namespace Allabex.Orchard.Libs.MssServiceClient.Service
 
             var response = await mssServiceHttpClient.FetchDataAsync<NotificationServiceResponseRow>(reqObject);
             notifications = getNotificationsFromResponse(response);
-            await mssServiceCache.SetNotificationsAsync("ogrn", ogrn, notifications);
+            if (!response.Error)
+            {
+                await mssServiceCache.SetNotificationsAsync("ogrn", ogrn, notifications);
+            }
 
             return notifications;
         }
@@ -280,7 +292,7 @@ namespace Allabex.Orchard.Libs.MssServiceClient.Service
         {
             List<Notification> notifications = new();
             // An error response has null Rows and yields an empty list, so callers cannot tell
-            // failure from no notifications.
+            // failure from no notifications; it is not cached.
             if (mssResponse.Rows != null)
             {
                 foreach (var row in mssResponse.Rows)

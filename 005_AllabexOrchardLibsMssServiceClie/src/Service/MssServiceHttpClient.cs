@@ -90,8 +90,8 @@ namespace Allabex.Orchard.Libs.MssServiceClient.Service
         public Task<ServiceResponse<T>> FetchDataByDictAsync<T>(Dictionary<string, object> dict, string rootName, Guid guid)
             where T : ServiceResponseRow
         {
-            // The template's encoding declaration says windows-1251, but readFromService sends the
-            // text as UTF-8 bytes.
+            // The template's encoding declaration says windows-1251, and readFromService sends the
+            // text in that encoding.
             XmlDocument requestXml = XmlHelper.DictionaryToXmlDocument(dict, rootName);
 
             XmlDocument doc = new();
@@ -182,7 +182,7 @@ namespace Allabex.Orchard.Libs.MssServiceClient.Service
                 { "dbName", mssServiceConfig.DbName },
                 { "password", mssServiceConfig.Password },
                 { "userName", mssServiceConfig.UserName },
-                { "data", Convert.ToBase64String(Pack2(Encoding.UTF8.GetBytes(data)))}
+                { "data", Convert.ToBase64String(Pack2(CodePagesEncodingProvider.Instance.GetEncoding(1251).GetBytes(data)))}
             });
 
             // The base Url is turned into a string and "/ExecuteMacroSignIn" is appended, so a Url

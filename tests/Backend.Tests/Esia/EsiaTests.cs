@@ -227,6 +227,27 @@ public class EsiaTests : IClassFixture<EsiaHost>
     }
 
     [Fact]
+    public async Task SignInThroughAnotherProviderLeavesTheProfile()
+    {
+        await _host.SignInAsync(1);
+        using var scope = _host.Host.Services.CreateScope();
+        var users = scope.ServiceProvider.GetRequiredService<UserManager<IUser>>();
+        var user = await _host.FindUserAsync(1);
+
+        await new LoginFormEventHandler(null, new OtherProviderSignIn(users, scope.ServiceProvider), null, null, null, users).LoggedInAsync(user);
+
+        Assert.Equal("111-222-333 44", user.Properties[nameof(EsiaUserProfile)].ToObject<EsiaUserProfile>().SNILS);
+    }
+
+    /// <summary>An external sign-in in progress through a provider other than ESIA, with none of its claims.</summary>
+    private sealed class OtherProviderSignIn(UserManager<IUser> users, IServiceProvider services) : SignInManager<IUser>(users,
+        services.GetRequiredService<Microsoft.AspNetCore.Http.IHttpContextAccessor>(), services.GetRequiredService<IUserClaimsPrincipalFactory<IUser>>(), null, null, null, null)
+    {
+        public override Task<ExternalLoginInfo> GetExternalLoginInfoAsync(string expectedXsrf = null) =>
+            Task.FromResult(new ExternalLoginInfo(new ClaimsPrincipal(new ClaimsIdentity()), "Other", "1", "Other"));
+    }
+
+    [Fact]
     public async Task UserEditorShowsAndSavesTheProfile()
     {
         await _host.SignInAsync(1);

@@ -83,6 +83,21 @@ namespace Backend.Tests.IndexClean
         }
 
         [Fact]
+        public async Task FileCleanUpByQuery_DeletesEntriesOfDeletedRowsBeforeReturningAndReportsAFailedCall()
+        {
+            _ = EsServer.Url;
+            await RepositoryHelper.ExecuteAsync("delete from dms_file; insert into dms_file (file_id, file_isDeleted) values (1,1),(2,0),(3,1)");
+            await Seed("file", "{\"fileid\":1}", "{\"fileid\":2}", "{\"fileid\":3}");
+
+            await Output(() => new FileIndex().ExecuteAsync2());
+            // An unknown query is refused: the call fails as a whole, with no document failures.
+            var log = await Output(() => ESClient.DeleteByQueryAsync("file", "{\"query\":{\"nosuch\":{}}}"));
+
+            Assert.Equal(new[] { "2" }, await Ids("file"));
+            Assert.Contains("索引file删除失败", log);
+        }
+
+        [Fact]
         public async Task Key2_DeletesFolderEntriesOfMissingOrDeletedRows()
         {
             _ = EsServer.Url;
@@ -105,6 +120,9 @@ namespace Backend.Tests.IndexClean
             Assert.Equal(2, await new FileIndex().ChangeFileToFailureState());
             Assert.Equal(2, await RepositoryHelper.CountAsync("select count(1) from dms_file where file_indexState=4"));
             Assert.Equal(1, await RepositoryHelper.CountAsync("select count(1) from dms_file where file_indexState=0"));
+            // A connection string of the caller's own wins over the configured one.
+            var other = Environment.GetEnvironmentVariable("ConnectionStrings:MySQLConnectionString").Replace("priroro2v5", "information_schema");
+            Assert.Equal("information_schema", (await RepositoryHelper.QueryAsync<string>("select database()", other)).Single());
         }
 
         [Fact]
@@ -143,14 +161,13 @@ namespace Backend.Tests.IndexClean
             await Seed("folder");
 
             await Output(() => new FolderIndex().ExecuteIndexAsync());
-            // The pages are indexed in the background, as the program does it.
-            for (var i = 0; i < 100 && (await Ids("folder")).Length < 2; i++)
-                await Task.Delay(100);
 
             Assert.Equal(new[] { "14", "16" }, await Ids("folder"));
             var search = await EsServer.Http.PostAsync("/folder/_search", Json("{}"));
             var source = JsonNode.Parse(await search.Content.ReadAsStringAsync())["hits"]["hits"][0]["_source"];
             Assert.True(source["foldercreatetime"] != null && source["foldername"] != null && source["folderid"] != null);
+            // A refused bulk reaches the caller: the index name must be lowercase.
+            await Output(async () => Assert.ThrowsAny<Exception>(() => ESClient.Bulk("Folder", new[] { new Folder { FolderId = 1 } })));
         }
 
         [Fact]

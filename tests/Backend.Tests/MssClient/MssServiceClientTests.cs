@@ -98,12 +98,12 @@ namespace Backend.Tests.MssClient
         public async Task UpdateAdditionalInfo()
         {
             var client = Client();
-            Assert.True(await client.UpdateArendatorAdditionalInfoBySnils(Snils, new ArendatorAdditionalInfo { Phone = "+7 900 000-00-01", Email = "a@example.ru" }));
+            Assert.True(await client.UpdateArendatorAdditionalInfoBySnils(Snils, new ArendatorAdditionalInfo { Phone = "+7 900 000-00-01", Email = "почта@пример.рф" }));
             Assert.True(await client.UpdateArendatorAdditionalInfoByOgrn(Ogrn, new ArendatorAdditionalInfo { Phone = "+7 900 000-00-02", Email = "b@example.ru" }));
             Assert.False(await client.UpdateArendatorAdditionalInfoBySnils("00000000000", new ArendatorAdditionalInfo { Phone = "1", Email = "c@example.ru" }));
             var person = await client.GetArendatorInfoBySnils(Snils);
             var company = await client.GetArendatorInfoByOgrn(Ogrn);
-            Assert.Equal(("+7 900 000-00-01", "a@example.ru"), (person.Phone, person.Email));
+            Assert.Equal(("+7 900 000-00-01", "почта@пример.рф"), (person.Phone, person.Email));
             Assert.Equal(("+7 900 000-00-02", "b@example.ru"), (company.Phone, company.Email));
         }
 
@@ -124,13 +124,18 @@ namespace Backend.Tests.MssClient
         }
 
         [Fact]
-        public async Task ErrorAnswerNotServedFromMemoryCache()
+        public async Task ErrorAnswerNotCached()
         {
             var client = Client();
+            var onDisk = Client(memoryMinutes: 0, diskMinutes: 60);
             StubPassword("changed");
             Assert.Null(await client.GetArendatorInfoByOgrn(Ogrn));
+            Assert.Empty(await onDisk.GetContractsByOgrn(Ogrn));
+            Assert.Empty(await onDisk.GetNotificationsByOgrn(Ogrn));
             StubPassword("mss-stub");
             Assert.Equal(1002, (await client.GetArendatorInfoByOgrn(Ogrn)).Id);
+            Assert.Equal(7, (await onDisk.GetContractsByOgrn(Ogrn)).Count);
+            Assert.Equal(2, (await onDisk.GetNotificationsByOgrn(Ogrn)).Count);
         }
 
         [Fact]
