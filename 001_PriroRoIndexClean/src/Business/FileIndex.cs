@@ -38,11 +38,11 @@ namespace PriroRo.IndexClean.Business
         public async Task<Nest.ISearchResponse<T>> SearchAsync<T>(int size, object[] searchAfter = null) where T : class
         {
             Func<Nest.SearchDescriptor<T>, Nest.ISearchRequest> selector = sd => sd.Index(Nest.Indices.Index(ESClient.IndexFile)).Sort(sort => sort
-             .Ascending(new Nest.Field("filecreatetime", null)).Ascending(new Nest.Field("fileid", null))).Size(size);
+             .Ascending(new Nest.Field("filecreatetime")).Ascending(new Nest.Field("fileid"))).Size(size);
             if (searchAfter != null)
             {
                 selector = sd => sd.Index(Nest.Indices.Index(ESClient.IndexFile)).Sort(sort => sort
-               .Ascending(new Nest.Field("filecreatetime", null)).Ascending(new Nest.Field("fileid", null))).Size(size).SearchAfter(searchAfter);
+               .Ascending(new Nest.Field("filecreatetime")).Ascending(new Nest.Field("fileid"))).Size(size).SearchAfter(searchAfter);
             }
             return await ESClient.SearchAsync(selector);
         }
@@ -107,7 +107,7 @@ namespace PriroRo.IndexClean.Business
                 LogHelper.Info($"异常索引{ESClient.IndexFile}数量：{ErrorIndexCount},失败：{ErrorIndexDeleteCount}");
             }
         }
-        public async Task ExecuteAsync2()
+        public async Task ExecuteByQueryAsync()
         {
             var count = await GetTaskCountAsync();
             LogHelper.Info($"获取任务{count}");

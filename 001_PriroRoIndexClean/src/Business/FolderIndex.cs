@@ -94,11 +94,11 @@ namespace PriroRo.IndexClean.Business
         {
             // Sorting on foldercreatetime, then folderid for equal times, is what gives search_after
             // a cursor; the sort values of the last hit start the next page.
-            Func<SearchDescriptor<T>, ISearchRequest> selector = sd => sd.Index(Indices.Index("folder")).Sort(sort => sort.Ascending(new Field("foldercreatetime")).Ascending(new Field("folderid"))).Size(size);
+            Func<SearchDescriptor<T>, ISearchRequest> selector = sd => sd.Index(Indices.Index(ESClient.IndexFolder)).Sort(sort => sort.Ascending(new Field("foldercreatetime")).Ascending(new Field("folderid"))).Size(size);
             if (searchAfter != null)
             {
                 // Without a cursor the first page is returned again.
-                selector = sd => sd.Index(Indices.Index("folder")).Sort(sort => sort.Ascending(new Field("foldercreatetime")).Ascending(new Field("folderid"))).Size(size).SearchAfter(searchAfter);
+                selector = sd => sd.Index(Indices.Index(ESClient.IndexFolder)).Sort(sort => sort.Ascending(new Field("foldercreatetime")).Ascending(new Field("folderid"))).Size(size).SearchAfter(searchAfter);
             }
 
             return await ESClient.SearchAsync(selector);
@@ -138,10 +138,10 @@ namespace PriroRo.IndexClean.Business
                 {
                     System.Threading.Interlocked.Increment(ref ErrorIndexCount);
                     LogHelper.Warn($"检测异常索引{firstFolderId}");
-                    if (!await ESClient.DeleteByIdAsync("folder", firstFolderId.ToString()))
+                    if (!await ESClient.DeleteByIdAsync(ESClient.IndexFolder, firstFolderId.ToString()))
                     {
                         System.Threading.Interlocked.Increment(ref ErrorIndexDeleteCount);
-                        LogHelper.Warn($"索引{"folder"}--{firstFolderId}删除失败");
+                        LogHelper.Warn($"索引{ESClient.IndexFolder}--{firstFolderId}删除失败");
                     }
                 }
                 var start = response.Hits.FirstOrDefault().Sorts.ToArray();
@@ -158,19 +158,19 @@ namespace PriroRo.IndexClean.Business
                     // Each document costs a database count and maybe a delete, run at up to twice
                     // the core count in parallel; the counters are shared across threads, hence
                     // Interlocked.
-                    Parallel.ForEach(result.Documents, new ParallelOptions() { MaxDegreeOfParallelism = 2 * ProcessorCount }, index =>
+                    Parallel.ForEach(result.Documents, new ParallelOptions() { MaxDegreeOfParallelism = 2 * ProcessorCount }, folder =>
                     {
                         try
                         {
-                            if (GetTaskByIdAsync(index.FolderId).Result == 0)
+                            if (GetTaskByIdAsync(folder.FolderId).Result == 0)
                             {
 
                                 System.Threading.Interlocked.Increment(ref ErrorIndexCount);
-                                LogHelper.Warn($"检测异常索引{index.FolderId}");
-                                if (!ESClient.DeleteByIdAsync("folder", index.FolderId.ToString()).Result)
+                                LogHelper.Warn($"检测异常索引{folder.FolderId}");
+                                if (!ESClient.DeleteByIdAsync(ESClient.IndexFolder, folder.FolderId.ToString()).Result)
                                 {
                                     System.Threading.Interlocked.Increment(ref ErrorIndexDeleteCount);
-                                    LogHelper.Warn($"索引{"folder"}--{index.FolderId}删除失败");
+                                    LogHelper.Warn($"索引{ESClient.IndexFolder}--{folder.FolderId}删除失败");
                                 }
                             }
                         }
@@ -179,14 +179,14 @@ namespace PriroRo.IndexClean.Business
                             // Any exception, from the count query as well as the delete, is
                             // counted as a failed removal.
                             System.Threading.Interlocked.Increment(ref ErrorIndexDeleteCount);
-                            LogHelper.Error($"索引{"folder"}--{index.FolderId}操作异常", ex);
+                            LogHelper.Error($"索引{ESClient.IndexFolder}--{folder.FolderId}操作异常", ex);
                         }
                     });
 
                     // The next page starts after the last hit of this page.
                     start = result.Hits.Last().Sorts.ToArray();
                 }
-                LogHelper.Info($"异常索引{"folder"}数量：{ErrorIndexCount},失败：{ErrorIndexDeleteCount}");
+                LogHelper.Info($"异常索引{ESClient.IndexFolder}数量：{ErrorIndexCount},失败：{ErrorIndexDeleteCount}");
 
             }
 
@@ -213,16 +213,16 @@ namespace PriroRo.IndexClean.Business
 
             // One extra page is always added: 2500 rows gives 3 pages, 2000 rows also gives 3 and
             // the last is empty.
-            var fiective = taskCount / 1000 + 1;
+            var pageCount = taskCount / 1000 + 1;
             //多线程索引构建
-            await Parallel.ForAsync(1, fiective + 1, new ParallelOptions() { MaxDegreeOfParallelism = 10 }, async (long index, System.Threading.CancellationToken token) =>
+            await Parallel.ForAsync(1, pageCount + 1, new ParallelOptions() { MaxDegreeOfParallelism = 10 }, async (long index, System.Threading.CancellationToken token) =>
             {
                 
                 try
                 {
 
                     //自定义类型的集合批量插入
-                    ESClient.Bulk<Folder>("folder",
+                    ESClient.Bulk<Folder>(ESClient.IndexFolder,
                       await GetIndexTaskAsync<Folder>(index, 1000));
                 }
                 catch (Exception ex)

@@ -19,10 +19,10 @@ namespace PriroRo.IndexClean.Infrastructure
             _configHelper = new ConfigHelper();
             try
             {
-                var Configurationbuilder = new ConfigurationBuilder().
+                var configurationBuilder = new ConfigurationBuilder().
                  SetBasePath(AppDomain.CurrentDomain.BaseDirectory)
                   .AddJsonFile("appsettings.json", optional: true, reloadOnChange: true);
-                _configHelper.Configuration = Configurationbuilder.Build();
+                _configHelper.Configuration = configurationBuilder.Build();
             }
             catch (Exception ex)
             {
@@ -32,17 +32,17 @@ namespace PriroRo.IndexClean.Infrastructure
         public IConfiguration Configuration { get; set; }
         public string GetConfig(string key)
         {
-            var keyVlue = GetEnvironmentVariable(key);
+            var keyValue = GetEnvironmentVariable(key);
             // An environment variable that is empty or whitespace counts as unset and falls
             // through to the JSON value.
-            if (string.IsNullOrWhiteSpace(keyVlue))
+            if (string.IsNullOrWhiteSpace(keyValue))
             {
-                keyVlue = GetJosnConfig(key);
+                keyValue = GetJsonConfig(key);
             }
-            return keyVlue;
+            return keyValue;
         }
 
-        private string GetJosnConfig(string key)
+        private string GetJsonConfig(string key)
         {
             // Colon-separated keys such as "ConnectionStrings:MySQLConnectionString" address
             // nested JSON sections.

@@ -109,7 +109,6 @@ namespace PriroRo.IndexClean.Infrastructure
             // Either the error or the completed callback signals once, releasing the wait.
             var countdownEvent = new CountdownEvent(1);
             Exception exception = null;
-            var cts = new CancellationTokenSource();
             var bulkAllObserver = new BulkAllObserver(
                 response => { LogHelper.Info(string.Format("Indexed {0} with {1} retries", response.Page, response.Retries)); },
                 ex =>
@@ -126,8 +125,7 @@ namespace PriroRo.IndexClean.Infrastructure
 
             bulkAll.Subscribe(bulkAllObserver);
 
-            // This token is never cancelled, so the wait ends only on a signal.
-            countdownEvent.Wait(cts.Token);
+            countdownEvent.Wait();
             if (exception != null)
             {
                 LogHelper.Error("BulkHotelGeo Error : {0}", exception);

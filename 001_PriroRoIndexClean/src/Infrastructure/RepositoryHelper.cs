@@ -13,25 +13,24 @@ namespace PriroRo.IndexClean.Infrastructure
     /// </summary>
     public class RepositoryHelper
     {
-        public static IDbConnection GetConnetcion(string conn = null)
+        public static IDbConnection GetConnection(string conn = null)
         {
             string conn_str = @"Data Source=mysql;port=3306;Database=priroro2v5;user id=user;password=<password>;Pooling=true;Max Pool Size=32767;Min Pool Size=0;protocol=sockets;Charset=utf8;SslMode=none;Allow User Variables=true;";
             // Precedence is the explicit argument, then configuration, then the built-in default
             // string.
-            IDbConnection What = new MySqlConnection(conn ?? ConfigHelper.ConnectionStrings ?? conn_str);
-            return What;
+            return new MySqlConnection(conn ?? ConfigHelper.ConnectionStrings ?? conn_str);
         }
 
         public static async Task<int> ExecuteAsync(string sql, string conn = null)
         {
-            using (IDbConnection connection = GetConnetcion(conn))
+            using (IDbConnection connection = GetConnection(conn))
             {
                 return await connection.ExecuteAsync(sql);
             }
         }
         public static async Task<IEnumerable<T>> QueryAsync<T>(string sql, string conn = null)
         {
-            using (IDbConnection connection = GetConnetcion(conn))
+            using (IDbConnection connection = GetConnection(conn))
             {
                 return await connection.QueryAsync<T>(sql);
             }
@@ -39,7 +38,7 @@ namespace PriroRo.IndexClean.Infrastructure
 
         public static async Task<long> CountAsync(string sql, string conn = null)
         {
-            using (IDbConnection connection = GetConnetcion(conn))
+            using (IDbConnection connection = GetConnection(conn))
             {
                 return await connection.ExecuteScalarAsync<long>(sql);
             }

@@ -89,7 +89,7 @@ namespace Backend.Tests.IndexClean
             await RepositoryHelper.ExecuteAsync("delete from dms_file; insert into dms_file (file_id, file_isDeleted) values (1,1),(2,0),(3,1)");
             await Seed("file", "{\"fileid\":1}", "{\"fileid\":2}", "{\"fileid\":3}");
 
-            await Output(() => new FileIndex().ExecuteAsync2());
+            await Output(() => new FileIndex().ExecuteByQueryAsync());
             // An unknown query is refused: the call fails as a whole, with no document failures.
             var log = await Output(() => ESClient.DeleteByQueryAsync("file", "{\"query\":{\"nosuch\":{}}}"));
 
