@@ -38,7 +38,7 @@ namespace Allabex.Orchard.Libs.MssServiceClient.Service
             this.mssServiceCache = mssServiceCache;
         }
 
-        #region Contarcts
+        #region Contracts
 
         /// <summary>
         /// Получение информации о договорах арендатора по СНИЛС
@@ -300,7 +300,7 @@ namespace Allabex.Orchard.Libs.MssServiceClient.Service
                     Notification notification = new()
                     {
                         Id = row.link,
-                        Sended = parseData(row.sent_at),
+                        Sended = parseDate(row.sent_at),
                         Theme = row.theme,
                         Text = row.text
                     };
@@ -376,12 +376,12 @@ namespace Allabex.Orchard.Libs.MssServiceClient.Service
                         Type = row.a_type_n,
                         Mode = row.mode,
                         Number = row.a_number,
-                        Date = parseData(row.a_date),
+                        Date = parseDate(row.a_date),
                         Status = row.a_status_name,
                         PayPeriod = row.nach_p_name,
-                        DateStart = parseData(row.a_date_b),
-                        DateEnd = parseData(row.a_date_e),
-                        DateCancel = parseData(row.a_date_canc),
+                        DateStart = parseDate(row.a_date_b),
+                        DateEnd = parseDate(row.a_date_e),
+                        DateCancel = parseDate(row.a_date_canc),
                         AboutObject = row.obj_n,
                         AboutArea = row.area,
                         AboutAddress = row.obj_addr,
@@ -406,7 +406,7 @@ namespace Allabex.Orchard.Libs.MssServiceClient.Service
 
         private IList<ContractOperation> getContractOperationsFromResponse(ServiceResponse<ContractOperationServiceResponseRow> mssResponse)
         {
-            List<ContractOperation> contarctOperations = new();
+            List<ContractOperation> contractOperations = new();
             if (mssResponse.Rows != null)
             {
                 foreach (var row in mssResponse.Rows)
@@ -416,7 +416,7 @@ namespace Allabex.Orchard.Libs.MssServiceClient.Service
                         Id = row.link,
                         ContractId = row.pcLink,
                         OperationType = row.otype,
-                        Date = parseData(row.rdate),
+                        Date = parseDate(row.rdate),
                         Note = row.dnote,
                         Period = row.period,
                         SumA = row.sum_a,
@@ -425,18 +425,18 @@ namespace Allabex.Orchard.Libs.MssServiceClient.Service
                         SumPrc = row.sum_prc,
                         SumRas = row.sum_ras
                     };
-                    contarctOperations.Add(contractOperation);
+                    contractOperations.Add(contractOperation);
                 }
             }
 
-            return contarctOperations;
+            return contractOperations;
         }
 
         /// <summary>
         /// Only an exact eight-digit yyyyMMdd parses, e.g. "20230115" becomes 15 January 2023;
         /// null, empty or any other shape gives null rather than an exception.
         /// </summary>
-        private DateTime? parseData(string yyyymmdd)
+        private DateTime? parseDate(string yyyymmdd)
         {
             DateTime dt;
 

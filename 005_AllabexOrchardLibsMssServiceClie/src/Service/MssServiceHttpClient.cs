@@ -28,7 +28,7 @@ namespace Allabex.Orchard.Libs.MssServiceClient.Service
         /// One semaphore per cache key serializes identical requests, so a second caller waits and
         /// then finds the first caller's cached result instead of repeating the call.
         /// </summary>
-        private readonly static ConcurrentDictionary<string, SemaphoreSlim> CacheSemaphors = new ();
+        private readonly static ConcurrentDictionary<string, SemaphoreSlim> CacheSemaphores = new ();
 
         #region Templates
         /// <summary>
@@ -114,8 +114,8 @@ namespace Allabex.Orchard.Libs.MssServiceClient.Service
         {
             string cacheKey = requestObject.GetCacheKey();
 
-            var semaphor = CacheSemaphors.GetOrAdd(cacheKey, k => new SemaphoreSlim(1, 1));
-            await semaphor.WaitAsync();
+            var semaphore = CacheSemaphores.GetOrAdd(cacheKey, k => new SemaphoreSlim(1, 1));
+            await semaphore.WaitAsync();
             ServiceResponse<T> response;
             try
             {
@@ -155,11 +155,11 @@ namespace Allabex.Orchard.Libs.MssServiceClient.Service
             }
             finally
             {
-                semaphor.Release();
+                semaphore.Release();
                 // The semaphore is removed after each call, so a later caller may create a new one
                 // while an earlier waiter still holds the old one; the lock only narrows duplicate
                 // calls and cannot rule them out.
-                CacheSemaphors.TryRemove(cacheKey, out _);
+                CacheSemaphores.TryRemove(cacheKey, out _);
             }
 
             return response;
@@ -182,17 +182,17 @@ namespace Allabex.Orchard.Libs.MssServiceClient.Service
                 { "dbName", mssServiceConfig.DbName },
                 { "password", mssServiceConfig.Password },
                 { "userName", mssServiceConfig.UserName },
-                { "data", Convert.ToBase64String(Pack2(CodePagesEncodingProvider.Instance.GetEncoding(1251).GetBytes(data)))}
+                { "data", Convert.ToBase64String(PackToArray(CodePagesEncodingProvider.Instance.GetEncoding(1251).GetBytes(data)))}
             });
 
             // The base Url is turned into a string and "/ExecuteMacroSignIn" is appended, so a Url
             // ending in "/" gives a double slash.
-            HttpResponseMessage responceMessage = await httpClient.PostAsync(endpoint + "/ExecuteMacroSignIn", content);
+            HttpResponseMessage responseMessage = await httpClient.PostAsync(endpoint + "/ExecuteMacroSignIn", content);
 
-            if (responceMessage.IsSuccessStatusCode)
+            if (responseMessage.IsSuccessStatusCode)
             {
                 XmlDocument responseXml = new();
-                using (var responseStream = responceMessage.Content.ReadAsStream())
+                using (var responseStream = responseMessage.Content.ReadAsStream())
                 using (var responseXmlReader = XmlReader.Create(new StreamReader(responseStream, true)))
                 {
                     responseXml.Load(responseXmlReader);
@@ -232,7 +232,7 @@ namespace Allabex.Orchard.Libs.MssServiceClient.Service
             return outStream;
         }
 
-        public byte[] Pack2(byte[] bytes)
+        public byte[] PackToArray(byte[] bytes)
         {
             using (MemoryStream zipped = Pack(bytes))
             {
