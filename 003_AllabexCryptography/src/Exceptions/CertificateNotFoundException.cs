@@ -1,15 +1,15 @@
 using System.Security.Cryptography;
-using static System.Security.Cryptography.X509Certificates.X509FindType;
+using System.Security.Cryptography.X509Certificates;
 using static Allabex.Cryptography.Base.Resources;
 
 namespace Allabex.Cryptography.Exceptions
 {
     public class CertificateNotFoundException : CryptographicException
     {
-        private readonly System.Security.Cryptography.X509Certificates.X509FindType _findType;
+        private readonly X509FindType _findType;
         private readonly string _clause;
 
-        public CertificateNotFoundException(System.Security.Cryptography.X509Certificates.X509FindType findType, string clause)
+        public CertificateNotFoundException(X509FindType findType, string clause)
         {
             _findType = findType;
             _clause = clause;
