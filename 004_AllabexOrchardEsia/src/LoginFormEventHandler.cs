@@ -83,7 +83,7 @@ public class LoginFormEventHandler : ILoginFormEvent
     {
         // Each claim keeps its type and value so the profile fields can be matched by claim type;
         // for a claim type that appears more than once only the first match is used.
-        var serviceClaims = info.Principal.GetSerializableClaims().Select(x => x).ToList();
+        var serviceClaims = info.Principal.GetSerializableClaims().ToList();
         bool userIsUpdated = false;
 
         JToken esiaUserProfileJToken;
@@ -99,8 +99,7 @@ public class LoginFormEventHandler : ILoginFormEvent
         {
             esiaUserProfile = new EsiaUserProfile();
         }
-        // This single flag tracks all four fields, not just the name; any change sets it.
-        bool userFIOIsUpdated = false;
+        bool esiaUserProfileIsUpdated = false;
 
         // A missing claim yields null, and null overwrites a stored value, so a claim dropped by
         // the provider clears that field.
@@ -108,31 +107,31 @@ public class LoginFormEventHandler : ILoginFormEvent
         if (esiaUserProfile.FIO != fioClaimValue)
         {
             esiaUserProfile.FIO = fioClaimValue;
-            userFIOIsUpdated = true;
+            esiaUserProfileIsUpdated = true;
         }
 
         var snilsClaimValue = serviceClaims.Where(x => x.Type == "esia_snils").FirstOrDefault()?.Value;
         if (esiaUserProfile.SNILS != snilsClaimValue)
         {
             esiaUserProfile.SNILS = snilsClaimValue;
-            userFIOIsUpdated = true;
+            esiaUserProfileIsUpdated = true;
         }
 
         var innClaimValue = serviceClaims.Where(x => x.Type == "esia_inn").FirstOrDefault()?.Value;
         if (esiaUserProfile.INN != innClaimValue)
         {
             esiaUserProfile.INN = innClaimValue;
-            userFIOIsUpdated = true;
+            esiaUserProfileIsUpdated = true;
         }
 
         var ogrnsClaimValue = serviceClaims.Where(x => x.Type == "esia_ogrns").FirstOrDefault()?.Value;
         if (esiaUserProfile.OGRNS != ogrnsClaimValue)
         {
             esiaUserProfile.OGRNS = ogrnsClaimValue;
-            userFIOIsUpdated = true;
+            esiaUserProfileIsUpdated = true;
         }
 
-        if (userFIOIsUpdated)
+        if (esiaUserProfileIsUpdated)
         {
             // UpdatedAt moves only when a field value actually changed, so it records the last
             // change, not the last sign-in.
