@@ -76,7 +76,7 @@ namespace Allabex.Orchard.Modules.Mss.Controllers
             
             // Each tuple's first item is shown as the label and the second is the link target. The
             // parent entry points back to the contract list.
-            this.ViewBag.Breadcrumbs = new List<(string Url, string Name)>(){
+            this.ViewBag.Breadcrumbs = new List<(string Name, string Url)>(){
                 ("Контракт", "~/mss/Contracts/Detail/"+id),
                 ("{parent}", "~/mss/contracts")
             };
