@@ -14,7 +14,7 @@ if ! mariadb-admin ping >/dev/null 2>&1; then
   ($SUDO mariadbd-safe >/tmp/mariadbd.log 2>&1 &)
   for _ in $(seq 60); do mariadb-admin ping >/dev/null 2>&1 && break; sleep 1; done
 fi
-$SUDO mariadb < 001_PriroRoIndexClean/schema.sql
+$SUDO mariadb < PriroRo.IndexClean/schema.sql
 $SUDO mariadb -e "CREATE USER IF NOT EXISTS 'priroro'@'localhost' IDENTIFIED BY 'priroro';
   GRANT ALL ON priroro2v5.* TO 'priroro'@'localhost'; FLUSH PRIVILEGES;"
 
